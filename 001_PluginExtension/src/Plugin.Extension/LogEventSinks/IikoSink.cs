@@ -1,0 +1,42 @@
+using System;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace Plugin.Extension.LogEventSinks
+{
+    public class IikoSink : ILogEventSink
+    {
+        private readonly IFormatProvider _formatProvider;
+
+        public IikoSink(IFormatProvider formatProvider)
+        {
+            _formatProvider = formatProvider;
+        }
+
+        public void Emit(LogEvent logEvent)
+        {
+            var message = logEvent.RenderMessage(_formatProvider);
+
+            if (logEvent.Level == LogEventLevel.Error && logEvent.Exception != null)
+            {
+                Resto.Front.Api.PluginContext.Log.Error(message,
+                    logEvent.Exception);
+                return;
+            }
+
+            if (logEvent.Level == LogEventLevel.Error)
+            {
+                Resto.Front.Api.PluginContext.Log.Error(message);
+                return;
+            }
+
+            if (logEvent.Level == LogEventLevel.Information)
+            {
+                Resto.Front.Api.PluginContext.Log.Info(message);
+                return;
+            }
+
+            Resto.Front.Api.PluginContext.Log.Warn(message);
+        }
+    }
+}
