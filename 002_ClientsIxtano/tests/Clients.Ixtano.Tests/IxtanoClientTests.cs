@@ -5,7 +5,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Clients.Ixtano.Clients;
 using Clients.Ixtano.Extensions;
 using Clients.Ixtano.Interfaces;
@@ -94,6 +98,26 @@ namespace Clients.Ixtano.Tests
             Put($"/api/v1/organizations/{terminalId}", $"{{\"id\":\"{terminalId}\",\"name\":\"Contoso\"}}");
 
             Assert.Equal("Contoso", client.GetOrganization(terminalId).Name);
+        }
+
+        [Fact]
+        public async Task OrganizationChangeComesOverTheWebSocket()
+        {
+            _config.TerminalId = Guid.NewGuid();
+            var path = $"/api/v1/organizations/{_config.TerminalId}";
+            Put(path, $"{{\"id\":\"{_config.TerminalId}\",\"name\":\"Old\"}}");
+            var cache = NewCache();
+            var organizationClient = new OrganizationClient(_config, _logger, cache);
+            Assert.Equal("Old", organizationClient.GetOrganization(_config.TerminalId).Name);
+            var webSocketClient = new WebSocketOrganizationClient(organizationClient, cache, _logger, _config);
+            var changed = webSocketClient.GetChangeOrganizationSetting().FirstAsync().ToTask();
+
+            webSocketClient.Start();
+            Assert.True(SpinWait.SpinUntil(() => _log.Messages.Any(message => message.Contains("subscription_succeeded")),
+                TimeSpan.FromSeconds(10)));
+            Put(path, $"{{\"id\":\"{_config.TerminalId}\",\"name\":\"New\"}}");
+
+            Assert.Equal("New", (await changed.WaitAsync(TimeSpan.FromSeconds(10))).Name);
         }
 
         public void Dispose()

@@ -60,7 +60,7 @@ namespace Clients.Ixtano.Clients
         private void UpdateEvent(object message)
         {
             _cache.Remove(CacheKey);
-            _client.GetOrganization(_config.TerminalId);
+            _organizationObserver.OnNext(_client.GetOrganization(_config.TerminalId));
         }
         
         private void ConnectionEvent(object message)
