@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,6 +23,7 @@ using RestSharp;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
+using Websocket.Client;
 using Xunit;
 
 namespace Clients.Ixtano.Tests
@@ -111,6 +113,7 @@ namespace Clients.Ixtano.Tests
             Assert.Equal("Old", organizationClient.GetOrganization(_config.TerminalId).Name);
             var webSocketClient = new WebSocketOrganizationClient(organizationClient, cache, _logger, _config);
             var changed = webSocketClient.GetChangeOrganizationSetting().FirstAsync().ToTask();
+            var changedAfterReconnect = webSocketClient.GetChangeOrganizationSetting().Skip(1).FirstAsync().ToTask();
 
             webSocketClient.Start();
             Assert.True(SpinWait.SpinUntil(() => _log.Messages.Any(message => message.Contains("subscription_succeeded")),
@@ -118,6 +121,15 @@ namespace Clients.Ixtano.Tests
             Put(path, $"{{\"id\":\"{_config.TerminalId}\",\"name\":\"New\"}}");
 
             Assert.Equal("New", (await changed.WaitAsync(TimeSpan.FromSeconds(10))).Name);
+
+            var webSocket = (WebsocketClient) typeof(WebSocketOrganizationClient)
+                .GetField("_webSocket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(webSocketClient);
+            webSocket.NativeClient.Abort();
+            Assert.True(SpinWait.SpinUntil(() => _log.Messages.Count(message => message.Contains("subscription_succeeded")) == 2,
+                TimeSpan.FromSeconds(10)));
+            Put(path, $"{{\"id\":\"{_config.TerminalId}\",\"name\":\"Newer\"}}");
+
+            Assert.Equal("Newer", (await changedAfterReconnect.WaitAsync(TimeSpan.FromSeconds(10))).Name);
         }
 
         public void Dispose()

@@ -121,7 +121,10 @@ namespace Clients.Ixtano.Clients
                 _logger?.Information("Соединение с сервером было успешно остановлено");
             }
             
-            _organizationObserver.OnCompleted();
+            if (info.Type == DisconnectionType.Exit || info.Type == DisconnectionType.ByUser)
+            {
+                _organizationObserver.OnCompleted();
+            }
         }
 
         private void ReadResponseMessage(ResponseMessage msg)
