@@ -17,20 +17,12 @@ namespace Clients.Ixtano.Extensions
         {
             try
             {
-                var logData = new
+                var req = new
                 {
                     request.Resource,
                     GetOrPost = request.Parameters?.Where(i => i.Type == ParameterType.GetOrPost).ToDictionary(item => item.Name, item => item.Value),
                     QueryString = request.Parameters?.Where(i => i.Type == ParameterType.QueryString).ToDictionary(item => item.Name, item => item.Value),
                     RequestBody = request.Parameters?.Where(i => i.Type == ParameterType.RequestBody).ToDictionary(item => item.Name, item => item.Value).FirstOrDefault().Value,
-                };
-                
-                var req = new
-                {
-                    logData.Resource,
-                    logData.GetOrPost,
-                    logData.QueryString,
-                    logData.RequestBody,
                 };
                 
                 var res = new
@@ -89,13 +81,11 @@ namespace Clients.Ixtano.Extensions
             }
             catch (Exception ex)
             {
-                var message = new RestResponse<T>()
+                return response = new RestResponse<T>()
                 {
                     ErrorException = ex,
                     ErrorMessage = ex.Message,
                 };
-                
-                return response = message;
             }
             finally
             {
@@ -126,13 +116,11 @@ namespace Clients.Ixtano.Extensions
             }
             catch (Exception ex)
             {
-                var message = new RestResponse()
+                return response = new RestResponse()
                 {
                     ErrorException = ex,
                     ErrorMessage = ex.Message,
                 };
-                
-                return response = message;
             }
             finally
             {
